@@ -10,19 +10,20 @@ using Xunit;
 
 namespace ReadWrite.Tests
 {
-    // The built program, started as the README starts it, and a client of its pipe.
+    // The built program, started as the README starts it (on the USB device stand-in, or
+    // alone), and a client of its pipe.
     sealed class Bridge : IDisposable
     {
         private readonly Process process;
         private readonly NamedPipeClientStream pipe = new NamedPipeClientStream(".", "rwusbirai");
 
-        public Bridge()
+        public Bridge(bool onDevice)
         {
             string root = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "src/ReadWrite.csproj")))
                 root = Path.GetDirectoryName(root.TrimEnd('/'));
             string program = Path.Combine(root, "src/bin/Debug/net10.0/ReadWrite");
-            var start = new ProcessStartInfo(program);
+            var start = onDevice ? new ProcessStartInfo("/usr/bin/python3", ["stubs/usbdevice.py", "--", program]) : new ProcessStartInfo(program);
             start.WorkingDirectory = root;
             start.RedirectStandardOutput = true;
             process = Process.Start(start);
@@ -66,17 +67,57 @@ namespace ReadWrite.Tests
         [Fact]
         public void ExitsWhenTheClientDisconnects()
         {
-            using var bridge = new Bridge();
+            using var bridge = new Bridge(false);
             Assert.Contains("Client disconnected, exiting", bridge.Disconnect());
         }
 
         [Fact]
         public void AnswersErrors()
         {
-            using var bridge = new Bridge();
+            using var bridge = new Bridge(false);
             Assert.Equal(0xff, bridge.Ask(0x07));
             Assert.Equal(0xf0, bridge.Ask(0x00, 0x34, 0x12, 0x78, 0x56));
             Assert.Equal(0xe0, bridge.Ask(0x01, 3, 0, 0, 0, 1, 2, 3));
+        }
+    }
+
+    public class OnDevice
+    {
+        // 0x00 with VID 0x0471 and PID 0x1700, little-endian
+        private static readonly byte[] Open = { 0x00, 0x71, 0x04, 0x00, 0x17 };
+
+        private static byte[] Write(byte[] data) => [0x01, .. BitConverter.GetBytes(data.Length), .. data];
+
+        private static byte[] Read(byte command, int length) => [command, .. BitConverter.GetBytes(length)];
+
+        [Fact]
+        public void WritesAndReadsBack()
+        {
+            using var bridge = new Bridge(true);
+            byte[] first = { 0x10, 0x20, 0x30 }, second = Encoding.ASCII.GetBytes("\0hello");
+            Assert.Equal(0x00, bridge.Ask(Open));
+            Assert.Equal(0x00, bridge.Ask(Write(first)));
+            Assert.Equal(0x00, bridge.Ask(Read(0x03, 64)));
+            Assert.Equal(BitConverter.GetBytes(first.Length), bridge.Receive(4));
+            Assert.Equal(first, bridge.Receive(first.Length));
+            Assert.Equal(0x00, bridge.Ask(Write(second)));
+            Assert.Equal(0x00, bridge.Ask(Read(0x02, 2)));
+            Assert.Equal(second[..2], bridge.Receive(2));
+            Assert.Equal(0x00, bridge.Ask(Read(0x02, 4)));
+            Assert.Equal(second[2..], bridge.Receive(4));
+            Assert.Contains("Client disconnected, exiting", bridge.Disconnect());
+        }
+
+        [Fact]
+        public void ReadsFailWhenTooFewBytesCome()
+        {
+            using var bridge = new Bridge(true);
+            Assert.Equal(0x00, bridge.Ask(Open));
+            var watch = Stopwatch.StartNew();
+            Assert.Equal(0xa0, bridge.Ask(Read(0x03, 8)));
+            Assert.InRange(watch.ElapsedMilliseconds, 900, 4000);
+            Assert.Equal(0x00, bridge.Ask(Write(new byte[] { 1, 2 })));
+            Assert.Equal(0xa0, bridge.Ask(Read(0x02, 4)));
         }
     }
 }
