@@ -43,6 +43,8 @@ REAPURBNDELAY = ioc(1, 13, 8)
 CAPABILITIES = 7
 
 
+# struct usbdevfs_urb on 64-bit: endpoint at 1, status at 4, buffer at 16, buffer_length at 24,
+# actual_length at 28. The node is a regular file, always ready to poll: libusb reaps in a loop.
 class Loopback:
     def __init__(self):
         self.lock = threading.Lock()
