@@ -3,7 +3,6 @@
  * connects on Linux. One client at a time. */
 #include <stdio.h>
 #include <stdlib.h>
-#include <string.h>
 #include <sys/socket.h>
 #include <sys/un.h>
 #include <unistd.h>

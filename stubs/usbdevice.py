@@ -67,8 +67,9 @@ class Loopback:
 
     def submit(self, arg):
         urb = arg.resolve(0, 56)
-        endpoint, = struct.unpack_from('<xB', urb.retrieve())
-        buffer = urb.resolve(16, struct.unpack_from('<i', urb.retrieve(), 24)[0])
+        fields = urb.retrieve()
+        endpoint, length = fields[1], struct.unpack_from('<i', fields, 24)[0]
+        buffer = urb.resolve(16, length)
         if endpoint == 0x01:
             data = bytes(buffer.retrieve())
             self.queue += data
