@@ -1,7 +1,7 @@
-# Stand-in for the USB device that the bridge drives (VID 0x0471, PID 0x1700; config 1,
+# Stand-in for the USB device that the bridge drives (VID 0x0471, PID 0x1700 unless given; config 1,
 # interface 0, bulk endpoints 0x01 OUT and 0x81 IN): a loopback device emulated with umockdev,
 # which answers libusb's usbdevfs ioctls. What is written to 0x01 is read back from 0x81.
-# Usage: /usr/bin/python3 stubs/usbdevice.py -- COMMAND...
+# Usage: /usr/bin/python3 stubs/usbdevice.py [VID PID] -- COMMAND...
 # Runs COMMAND with umockdev's preload on this device and exits with its exit code.
 import errno
 import os
@@ -15,7 +15,7 @@ gi.require_version('UMockdev', '1.0')
 from gi.repository import UMockdev
 
 NODE = '/dev/bus/usb/001/001'
-DESCRIPTORS = ('120100020000004071040017000100000001' '090220000101008032'
+DESCRIPTORS = ('1201000200000040%s000100000001' '090220000101008032'
                '0904000002ff000000' '07050102400000' '07058102400000')
 DEVICE = '''P: /devices/usb1/1-1
 N: bus/usb/001/001
@@ -25,7 +25,7 @@ E: DEVNAME=%s
 A: busnum=1\\n
 A: devnum=1\\n
 H: descriptors=%s
-''' % (NODE, DESCRIPTORS)
+'''
 
 
 def ioc(direction, nr, size):
@@ -116,9 +116,9 @@ class Loopback:
         return True
 
 
-def main(command):
+def main(command, vid=0x0471, pid=0x1700):
     testbed = UMockdev.Testbed.new()
-    testbed.add_from_string(DEVICE)
+    testbed.add_from_string(DEVICE % (NODE, DESCRIPTORS % struct.pack('<HH', vid, pid).hex()))
     device = Loopback()
     handler = UMockdev.IoctlBase()
     handler.connect('handle-ioctl', device.handle)
@@ -133,4 +133,5 @@ def main(command):
 
 if __name__ == '__main__':
     args = sys.argv[1:]
-    sys.exit(main(args[1:] if args[:1] == ['--'] else args))
+    ids, command = (args[:args.index('--')], args[args.index('--') + 1:]) if '--' in args else ([], args)
+    sys.exit(main(command, *(int(i, 16) for i in ids)))

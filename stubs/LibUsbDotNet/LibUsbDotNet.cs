@@ -81,6 +81,9 @@ namespace LibUsbDotNet
         {
             if (context == IntPtr.Zero && LibUsb.libusb_init(out context) != 0)
                 return null;
+            // A finder matches the device whose ids equal its own; no USB id lies outside 0..0xffff.
+            if (finder.Vid != (ushort)finder.Vid || finder.Pid != (ushort)finder.Pid)
+                return null;
             IntPtr handle = LibUsb.libusb_open_device_with_vid_pid(context, (ushort)finder.Vid, (ushort)finder.Pid);
             return handle == IntPtr.Zero ? null : new UsbDevice(handle);
         }
