@@ -163,8 +163,8 @@ namespace Examples
                                 break;
                             }
                             try {
-                                vid = BitConverter.ToInt16(vids, 0);
-                                pid = BitConverter.ToInt16(pids, 0);
+                                vid = BitConverter.ToUInt16(vids, 0);
+                                pid = BitConverter.ToUInt16(pids, 0);
 
                                 MyUsbFinder = new UsbDeviceFinder(vid, pid);
 

@@ -17,13 +17,13 @@ namespace ReadWrite.Tests
         private readonly Process process;
         private readonly NamedPipeClientStream pipe = new NamedPipeClientStream(".", "rwusbirai");
 
-        public Bridge(bool onDevice)
+        public Bridge(bool onDevice, params string[] ids)
         {
             string root = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "src/ReadWrite.csproj")))
                 root = Path.GetDirectoryName(root.TrimEnd('/'));
             string program = Path.Combine(root, "src/bin/Debug/net10.0/ReadWrite");
-            var start = onDevice ? new ProcessStartInfo("/usr/bin/python3", ["stubs/usbdevice.py", "--", program]) : new ProcessStartInfo(program);
+            var start = onDevice ? new ProcessStartInfo("/usr/bin/python3", ["stubs/usbdevice.py", .. ids, "--", program]) : new ProcessStartInfo(program);
             start.WorkingDirectory = root;
             start.RedirectStandardOutput = true;
             process = Process.Start(start);
@@ -106,6 +106,13 @@ namespace ReadWrite.Tests
             Assert.Equal(0x00, bridge.Ask(Read(0x02, 4)));
             Assert.Equal(second[2..], bridge.Receive(4));
             Assert.Contains("Client disconnected, exiting", bridge.Disconnect());
+        }
+
+        [Fact]
+        public void OpensIdsOf0x8000AndAbove()
+        {
+            using var bridge = new Bridge(true, "8471", "f700");
+            Assert.Equal(0x00, bridge.Ask(0x00, 0x71, 0x84, 0x00, 0xf7));
         }
 
         [Fact]
