@@ -166,6 +166,15 @@ namespace Examples
                                 vid = BitConverter.ToUInt16(vids, 0);
                                 pid = BitConverter.ToUInt16(pids, 0);
 
+                                // Release and close the device that an earlier open left open.
+                                if (MyUsbDevice != null && MyUsbDevice.IsOpen)
+                                {
+                                    (MyUsbDevice as IUsbDevice)?.ReleaseInterface(0);
+                                    MyUsbDevice.Close();
+                                    reader = null;
+                                    writer = null;
+                                }
+
                                 MyUsbFinder = new UsbDeviceFinder(vid, pid);
 
                                 // Find and open the usb device.
