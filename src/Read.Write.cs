@@ -136,9 +136,9 @@ namespace Examples
                                     err[0] = 0xd0;
                                     writepipeserver(1, err);
                                 } else {
-                                    byte[] err = new byte[1];
-                                    err[0] = 0x00;
-                                    writepipeserver(1, err);
+                                    byte[] err_ok = new byte[1];
+                                    err_ok[0] = 0x00;
+                                    writepipeserver(1, err_ok);
                                 }
                             } catch (Exception ex) {
                                 byte[] err = new byte[1];
@@ -217,9 +217,9 @@ namespace Examples
                             }
                             break;
                         default:
-                            byte[] grr = new byte[1];
-                            grr[0] = 0xff;
-                            writepipeserver(1, grr);
+                            byte[] err_cmd = new byte[1];
+                            err_cmd[0] = 0xff;
+                            writepipeserver(1, err_cmd);
                             break;
                     }
                 }
