@@ -76,7 +76,7 @@ namespace Examples
                                     BitConverter.GetBytes(recv3).CopyTo(ret3, 1);
                                     writepipeserver((uint)recv3 + 5, ret3);
                                 }
-                            } catch (Exception ex) {
+                            } catch (Exception) {
                                 byte[] err3 = new byte[1];
                                 err3[0] = 0xe0;
                                 writepipeserver(1, err3);
@@ -104,7 +104,7 @@ namespace Examples
                                     ret2[0] = 0x00; // OK
                                     writepipeserver(plen2 + 1, ret2);
                                 }
-                            } catch (Exception ex) {
+                            } catch (Exception) {
                                 byte[] err2 = new byte[1];
                                 err2[0] = 0xe0;
                                 writepipeserver(1, err2);
@@ -140,7 +140,7 @@ namespace Examples
                                     err_ok[0] = 0x00;
                                     writepipeserver(1, err_ok);
                                 }
-                            } catch (Exception ex) {
+                            } catch (Exception) {
                                 byte[] err = new byte[1];
                                 err[0] = 0xe0;
                                 writepipeserver(1, err);
@@ -209,7 +209,7 @@ namespace Examples
                                 byte[] err_ok = new byte[1];
                                 err_ok[0] = 0x00;
                                 writepipeserver(1, err_ok);
-                            } catch (Exception ex) {
+                            } catch (Exception) {
                                 byte[] err = new byte[1];
                                 err[0] = 0xf0;
                                 writepipeserver(1, err);
